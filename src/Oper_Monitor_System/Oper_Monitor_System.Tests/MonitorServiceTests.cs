@@ -139,6 +139,14 @@ namespace OperMonitorSystem.Tests
         }
 
         [Fact]
+        public void InventoryCallsAllAnswer()
+        {
+            MonitorService service = new MonitorService();
+            foreach (MethodInfo get in typeof(MonitorService).GetMethods().Where(m => m.DeclaringType == typeof(MonitorService) && m.Name.StartsWith("Get")))
+                Assert.NotEmpty((string)get.Invoke(service, null));
+        }
+
+        [Fact]
         public void InstallerRegistersTheServiceAsLocalSystemStartingAutomatically()
         {
             Type type = typeof(MonitorService).Assembly.GetTypes().Single(t => t.GetCustomAttributes(typeof(RunInstallerAttribute), false)
