@@ -229,9 +229,9 @@ namespace OperMonitorSystem
             try
             {
                 string url = Server + "receive_data.php";
-                string postData = "type=" + type + "&compname=" + GetCompname() + "&domain=" + GetDomain() + "&osversion=" + GetOsVersion() + "&ram=" +
-                    GetRam() + "&processor=" + GetProcessor() + "&videocard=" + GetVideoCard() + "&hdd=" + GetDiskSize() + "&ipaddress=" + GetIp() +
-                    "&login=" + GetLogin() + "&serialnumber=" + GetSerialNumber() + "&diskserial=" + GetDiskSerial() + "&computermodel=" + GetComputerModel();
+                string postData = "type=" + type + "&compname=" + WebUtility.UrlEncode(GetCompname()) + "&domain=" + WebUtility.UrlEncode(GetDomain()) + "&osversion=" + WebUtility.UrlEncode(GetOsVersion()) + "&ram=" +
+                    WebUtility.UrlEncode(GetRam()) + "&processor=" + WebUtility.UrlEncode(GetProcessor()) + "&videocard=" + WebUtility.UrlEncode(GetVideoCard()) + "&hdd=" + WebUtility.UrlEncode(GetDiskSize()) + "&ipaddress=" + WebUtility.UrlEncode(GetIp()) +
+                    "&login=" + WebUtility.UrlEncode(GetLogin()) + "&serialnumber=" + WebUtility.UrlEncode(GetSerialNumber()) + "&diskserial=" + WebUtility.UrlEncode(GetDiskSerial()) + "&computermodel=" + WebUtility.UrlEncode(GetComputerModel());
                 using (WebClient wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
@@ -248,8 +248,9 @@ namespace OperMonitorSystem
             string model = "";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem"))
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     model = queryObj["Model"].ToString();
                 }
@@ -295,9 +296,10 @@ namespace OperMonitorSystem
             string login = "";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem"))
 
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     if (queryObj["UserName"] != null) login = queryObj["UserName"].ToString();
                 }
@@ -328,8 +330,9 @@ namespace OperMonitorSystem
             double value = 0;
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PhysicalMemory");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PhysicalMemory"))
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     value += Math.Round(Convert.ToDouble(queryObj["Capacity"]) / 1024 / 1024 / 1024, 2);
                 }
@@ -346,8 +349,9 @@ namespace OperMonitorSystem
             string name = "";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor"))
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     name = queryObj["Name"].ToString();
 
@@ -365,8 +369,9 @@ namespace OperMonitorSystem
             double size = 0;
             try
             {
-                ManagementObjectSearcher hd = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive");
-                foreach (ManagementObject wmi_HD in hd.Get())
+                using (ManagementObjectSearcher hd = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive"))
+                using (ManagementObjectCollection results = hd.Get())
+                foreach (ManagementObject wmi_HD in results)
                 {
                     size += Math.Round((Convert.ToDouble(wmi_HD["Size"]) / 1024 / 1024 / 1024), 2);
 
@@ -384,8 +389,9 @@ namespace OperMonitorSystem
             string serial = "";
             try
             {
-                ManagementObjectSearcher hd = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive");
-                foreach (ManagementObject wmi_HD in hd.Get())
+                using (ManagementObjectSearcher hd = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_DiskDrive"))
+                using (ManagementObjectCollection results = hd.Get())
+                foreach (ManagementObject wmi_HD in results)
                 {
                     if (wmi_HD["SerialNumber"] != null) serial = wmi_HD["SerialNumber"].ToString();
 
@@ -404,8 +410,9 @@ namespace OperMonitorSystem
             string VideoCard = "";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_VideoController");
-                foreach (ManagementObject queryObj in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_VideoController"))
+                using (ManagementObjectCollection results = searcher.Get())
+                foreach (ManagementObject queryObj in results)
                 {
                     if (queryObj["VideoProcessor"] != null) VideoCard = queryObj["VideoProcessor"].ToString();
 
@@ -452,7 +459,7 @@ namespace OperMonitorSystem
 
                 Version vs = os.Version;
                 if (vs.Major == 10 && vs.Minor == 0)
-                    OsName = "Windows Server 2016 Technical Preview";
+                    OsName = vs.Build >= 22000 ? "Windows 11" : "Windows 10";
 
                 else if (vs.Major == 6 && vs.Minor == 3)
                     OsName = "Windows 8.1";
@@ -484,10 +491,10 @@ namespace OperMonitorSystem
             string sNumber = "";
             try
             {
-                ManagementObjectSearcher moSearch = new ManagementObjectSearcher(
-               "SELECT * FROM Win32_BIOS");
+                using (ManagementObjectSearcher moSearch = new ManagementObjectSearcher(
+               "SELECT * FROM Win32_BIOS"))
 
-                ManagementObjectCollection moCollection = moSearch.Get();
+                using (ManagementObjectCollection moCollection = moSearch.Get())
 
                 foreach (ManagementObject mo in moCollection)
                 {
