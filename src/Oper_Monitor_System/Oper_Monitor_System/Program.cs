@@ -235,7 +235,7 @@ namespace OperMonitorSystem
                 using (WebClient wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
-                    string HtmlResult = wc.UploadString(url, postData);
+                    wc.UploadString(url, postData);
                 }
             }
             catch
