@@ -93,7 +93,7 @@ namespace OperMonitorSystem
         private bool Lock = false;
         private bool UnLock = false;
         private bool RemoteConnect = false;
-        private bool RemoteDisonnect = false;
+        private bool RemoteDisconnect = false;
         private bool SettingsLoaded = false;
 
         protected override void Dispose(bool disposing)
@@ -138,14 +138,14 @@ namespace OperMonitorSystem
                 XElement xLock = xdoc.Element("OperMonitorSystem").Element("SendLock");
                 XElement xUnLock = xdoc.Element("OperMonitorSystem").Element("SendUnLock");
                 XElement xRemoteConnect = xdoc.Element("OperMonitorSystem").Element("SendRemoteConnect");
-                XElement xRemoteDisonnect = xdoc.Element("OperMonitorSystem").Element("SendRemoteDisonnect");
+                XElement xRemoteDisconnect = xdoc.Element("OperMonitorSystem").Element("SendRemoteDisonnect");
                 Server = xServer.Value;
                 LogOn = Convert.ToBoolean(xLogOn.Value);
                 LogOff = Convert.ToBoolean(xLogOff.Value);
                 Lock = Convert.ToBoolean(xLock.Value);
                 UnLock = Convert.ToBoolean(xUnLock.Value);
                 RemoteConnect = Convert.ToBoolean(xRemoteConnect.Value);
-                RemoteDisonnect = Convert.ToBoolean(xRemoteDisonnect.Value);
+                RemoteDisconnect = Convert.ToBoolean(xRemoteDisconnect.Value);
                 SettingsLoaded = true;
             }
             catch
@@ -156,7 +156,7 @@ namespace OperMonitorSystem
                 Lock = false;
                 UnLock = false;
                 RemoteConnect = false;
-                RemoteDisonnect = false;
+                RemoteDisconnect = false;
                 Server = "";
             }
         }
@@ -174,7 +174,7 @@ namespace OperMonitorSystem
             Lock = false;
             UnLock = false;
             RemoteConnect = false;
-            RemoteDisonnect = false;
+            RemoteDisconnect = false;
             Server = "";
 
         }
@@ -215,7 +215,7 @@ namespace OperMonitorSystem
                     }
                     break;
                 case SessionChangeReason.RemoteDisconnect:
-                    if (RemoteDisonnect)
+                    if (RemoteDisconnect)
                     {
                         UploadData("6");
                     }
